@@ -1,0 +1,88 @@
+using System;
+using System.Runtime.InteropServices;
+
+using Evritra.Modern.Portable.Battery;
+
+namespace Native
+{
+    public partial class BtDataInterface : InterfaceStrategy, IDisposable
+    {
+        private unsafe CPwrMgrCtrl* mPowerManager;
+
+        public unsafe BtDataInterface()
+        {
+            // Allocates 728 bytes of native memory for the controller; the size passed to delete
+            // must match this allocation.
+            IntPtr intPtr = new IntPtr((void*)DotNetRuntime.@new(728u));
+            CPwrMgrCtrl* pointer;
+            bool flag = false;
+            try
+            {
+                // A null allocation leaves the pointer null, and that null is still stored and
+                // passed to InitializePowerManager below.
+                if (intPtr.ToPointer() != null)
+                {
+                    pointer = DotNetRuntime.ConstructPowerManager((CPwrMgrCtrl*)intPtr.ToPointer());
+                    flag = true;
+                }
+                else
+                {
+                    pointer = null;
+                    flag = true;
+                }
+            }
+            finally
+            {
+                // The flag is only false when construction threw, so the raw block is freed here
+                // instead of leaking; after a successful construction the controller owns it.
+                if (!flag)
+                {
+                    DotNetRuntime.@delete(intPtr.ToPointer(), 728u);
+                }
+            }
+            this.mPowerManager = pointer;
+            DotNetRuntime.InitializePowerManager(pointer);
+        }
+
+        /// <summary>
+        /// The status, extended status and firmware queries return null here, so callers must
+        /// handle null.
+        /// </summary>
+        public virtual SmartBatteryStatus QueryBatteryStatus(int slotNumber)
+        {
+            return null;
+        }
+
+        public virtual SmartBatteryStatusEx QueryBatteryStatusEx(int slotNumber)
+        {
+            return null;
+        }
+
+        public virtual FirmwareVersion QueryFirmwareVersion(int slotNumber)
+        {
+            return null;
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>
+        /// Native release runs only on the explicit Dispose path; there is no finalizer here that
+        /// releases the controller.
+        /// </summary>
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                ReleasePowerManager();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
