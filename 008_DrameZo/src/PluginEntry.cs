@@ -1,6 +1,7 @@
 using Evritra.Modern.ImController.PluginUtilities;
 using Evritra.Modern.Utilities.Services.Logging;
 using DrameZo.Contracts;
+using pluginsData = DrameZo.Contracts.pluginsData;
 using System;
 using System.Threading;
 

@@ -1,4 +1,4 @@
-using Evritra.Modern.CoreTypes.Utilities;
+using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.ImController.PluginUtilities;
 using DrameZo.Contracts;
