@@ -1,5 +1,5 @@
 // Does the management service's part for a try: loads a plug-in assembly, creates its IPlugin
-// class once, sends it each request file on its own thread and prints every response.
+// class once, sends it each request file on its own thread, in order, and prints every response.
 using System;
 using System.IO;
 using System.Linq;
@@ -32,7 +32,8 @@ namespace RunPlugin
                     intermediate => Print(file, "intermediate", intermediate), cancelEvent);
                 Print(file, "final", answer);
             })).ToList();
-            threads.ForEach(thread => thread.Start());
+            // Requests go in the order given: each gets a second to finish before the next is sent.
+            threads.ForEach(thread => { thread.Start(); thread.Join(1000); });
             threads.ForEach(thread => thread.Join());
             return 0;
         }
