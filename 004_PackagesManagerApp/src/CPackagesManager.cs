@@ -7,7 +7,6 @@ using System.ComponentModel;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 using System.Collections.Generic;
-using Windows.UI.Xaml.Controls;
 using System.Xml;
 using System.Collections;
 using System.Threading;

@@ -11,7 +11,7 @@ using System.Security.Principal;
 
 namespace PackagesManagerApp
 {
-    class CUtility
+    public class CUtility
     {
         private static string _LESMetroAppLogoOutputDir = "";
         private static string _OSVersion = "";
