@@ -3,7 +3,7 @@ using Evritra.Modern.Contracts.SystemInformation.BatteryInformation;
 using Evritra.Modern.Contracts.SystemManagement.BatteryManagement;
 using Evritra.Modern.Portable.Battery;
 using Conditional = System.Diagnostics.ConditionalAttribute;
-using Evritra.Modern.Plugins.Battery.Think.Native;
+using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Utilities.Services.Logging;
 using System;
 using System.Linq;

@@ -10,6 +10,7 @@ using Native;
 using Evritra.Modern.Portable.Battery;
 using Evritra.Modern.Contracts.SystemInformation.BatteryInformation;
 using Evritra.Modern.Contracts.SystemManagement.BatteryManagement;
+using ChargeStatus = Evritra.Modern.Contracts.SystemManagement.BatteryManagement.ChargeStatus;
 
 namespace Evritra.Modern.Plugins.Battery.Think
 {
