@@ -17,11 +17,15 @@ namespace ReconditionService
         {
             string pipeName = "ReconditionPipe" + Environment.UserName;
             Console.WriteLine("listening on pipe " + pipeName);
+            // The next instance is made before this one is let go, so the pipe keeps listening
+            // between two commands sent one after the other.
+            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
             while (true)
             {
-                using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In))
+                pipe.WaitForConnection();
+                var next = new NamedPipeServerStream(pipeName, PipeDirection.In, 2);
+                using (pipe)
                 {
-                    pipe.WaitForConnection();
                     var bytes = new byte[4];
                     int read = 0;
                     for (int count = 1; read < bytes.Length && count > 0; read += count)
@@ -34,6 +38,7 @@ namespace ReconditionService
                         Apply((value & 0xFFF0) >> 8, value & 0x0F);
                     }
                 }
+                pipe = next;
             }
         }
 
