@@ -168,17 +168,24 @@ namespace Tests.BatteryThink
             {
                 Registry.LocalMachine.DeleteSubKeyTree(DataKey + "TESTBC1", false);
                 Registry.LocalMachine.DeleteSubKeyTree(DataKey + "TESTBC2", false);
-                using (RegistryKey state = Registry.LocalMachine.CreateSubKey(DataKey + @"ReconditionState\"))
+                if (saved.Values.All(value => value == null))
                 {
-                    foreach (var value in saved)
+                    Registry.LocalMachine.DeleteSubKeyTree(DataKey + @"ReconditionState\", false);
+                }
+                else
+                {
+                    using (RegistryKey state = Registry.LocalMachine.CreateSubKey(DataKey + @"ReconditionState\"))
                     {
-                        if (value.Value == null)
+                        foreach (var value in saved)
                         {
-                            state.DeleteValue(value.Key, false);
-                        }
-                        else
-                        {
-                            state.SetValue(value.Key, value.Value);
+                            if (value.Value == null)
+                            {
+                                state.DeleteValue(value.Key, false);
+                            }
+                            else
+                            {
+                                state.SetValue(value.Key, value.Value);
+                            }
                         }
                     }
                 }
