@@ -2,10 +2,9 @@
 // controller and the runtime functions the battery layer (006) calls on it. The controller's block
 // holds each slot's raw readings, taken from the key=value file that EVRITRA_BATTERY_FILE names
 // (README); without one no battery is installed. A threshold write changes the block, so the next
-// read returns it, and is written back to the file, as the firmware keeps it for the next process.
+// read returns it.
 using System;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 /// <summary>The numeric readings of a slot, in the firmware's raw codes and units.</summary>
@@ -135,11 +134,6 @@ public static unsafe class DotNetRuntime
         slot->Values[(int)PwrMgrReading.ThresholdEnabled] = (uint)enabled;
         slot->Values[(int)PwrMgrReading.ThresholdStart] = start;
         slot->Values[(int)PwrMgrReading.ThresholdStop] = stop;
-        string path = Environment.GetEnvironmentVariable(FileVariable);
-        string prefix = slotNumber + ".Threshold";
-        File.WriteAllLines(path, File.ReadAllLines(path)
-            .Where(line => !line.Trim().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            .Concat(new[] { prefix + "Enabled=" + enabled, prefix + "Start=" + start, prefix + "Stop=" + stop }));
         return 1;
     }
 

@@ -40,6 +40,11 @@ namespace Tests.BatteryThink
 
         private static string Send(string contract, string command, params string[] settings)
         {
+            return Send(new PluginEntry(), contract, command, settings);
+        }
+
+        private static string Send(PluginEntry plugin, string contract, string command, params string[] settings)
+        {
             var parameter = new BatteryMgmtRequest();
             for (int i = 0; i + 1 < settings.Length; i += 2)
             {
@@ -47,7 +52,7 @@ namespace Tests.BatteryThink
             }
             string request = new XElement("ContractRequest", new XElement("Name", contract),
                 new XElement("Command", new XElement("Name", command), new XElement("Parameter", Serializer.Serialize(parameter)))).ToString();
-            string response = new PluginEntry().HandleAppRequest(request, intermediate => true, new ManualResetEvent(false));
+            string response = plugin.HandleAppRequest(request, intermediate => true, new ManualResetEvent(false));
             return XElement.Parse(response).Descendants("Data").Single().Value;
         }
 
@@ -66,9 +71,10 @@ namespace Tests.BatteryThink
         [Fact]
         public void SetThresholdSkipsAValueThatDoesNotParseAndTheNextGetShowsTheRest()
         {
-            Send(Mgmt, "Set-BatteryChargeThreshold", "EnableBatteryChargeThreshold", "1,True,fifty,90",
+            var plugin = new PluginEntry();
+            Send(plugin, Mgmt, "Set-BatteryChargeThreshold", "EnableBatteryChargeThreshold", "1,True,fifty,90",
                 "DisableBatteryChargeThreshold", "1,False,55,90");
-            var thresholds = Serializer.Deserialize<BatteryMgmtResponse>(Send(Mgmt, "Get-BatteryChargeThreshold")).ChargeThresholdList;
+            var thresholds = Serializer.Deserialize<BatteryMgmtResponse>(Send(plugin, Mgmt, "Get-BatteryChargeThreshold")).ChargeThresholdList;
             Assert.Equal("1 False 55 90", string.Join("|", thresholds.Select(t => t.Slot + " " + t.IsEnabled + " " + t.StartValue + " " + t.StopValue)));
         }
 
