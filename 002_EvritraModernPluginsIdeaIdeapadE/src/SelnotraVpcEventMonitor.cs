@@ -45,7 +45,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
         /// This is the Win32 device path of the driver. It is opened only by the process whose
         /// start call raises the shared count to 1.
         /// </summary>
-        private static string g_acpiVpcDriverName = @"\\.\EnergyDrv";
+        internal static string g_acpiVpcDriverName = @"\\.\EnergyDrv";
 
         private static SelnotraVpcEventMonitor g_selnotraVpcEventMonitor = null;
         private static object g_lockObj = new object();
@@ -67,7 +67,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Auto, ExactSpelling = true)]
 
-        private static extern bool CloseHandle(IntPtr hObject);
+        internal static extern bool CloseHandle(IntPtr hObject);
 
         ///     <summary> Define control type values (used for keyboard backlight and FnLock) </summary>
         private enum E_ControlType
@@ -98,7 +98,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
         };
 
         ///     <summary> Used for event monitor Define the allowed input values (used for keyboard backlight and FnLock) </summary>
-        private enum E_InfoType
+        internal enum E_InfoType
         {
             e_Info_VideoDim = 0x00,
             e_Info_Wireless = 0x01,
@@ -154,10 +154,11 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
         /// The layout is InfoType plus DataCount plus Data, so the total in uints is 2 plus the
         /// Data length.
         /// </summary>
-        private struct INFO_DATA     // Define User Data information
+        internal struct INFO_DATA     // Define User Data information
         {
             public E_InfoType InfoType;      // Information Type  1
             public uint DataCount;      // Total uint  1
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
             public uint[] Data;
         }  //Total uint = 2+Data
 
@@ -713,7 +714,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
         /// Marshals input and output into unmanaged buffers sized by Marshal.SizeOf, and copies the
         /// output back only on success. A null input or output passes a zero pointer with size 0.
         /// </summary>
-        private bool DoDeviceIoControl(IntPtr handle, uint uIoControlCode, object input, ref object output)
+        internal bool DoDeviceIoControl(IntPtr handle, uint uIoControlCode, object input, ref object output)
         {
             bool rc = false;
 
