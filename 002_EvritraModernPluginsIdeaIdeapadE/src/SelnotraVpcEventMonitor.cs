@@ -313,13 +313,18 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                                 // The loop runs on a pool thread and owns the driver handle, the
                                 // notify event and the mapping. It releases all three after the
                                 // terminal event.
+                                // The loop's named objects are opened before this start returns, so a
+                                // register or stop sent at once finds them rather than making its own.
+                                EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME);
+                                Semaphore registryReadSem = new Semaphore(0, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_READ_SEM);
+                                Semaphore registryWriteSem = new Semaphore(1, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_WRITE_SEM);
                                 ThreadPool.QueueUserWorkItem(o =>
                                 {
-                                    using (EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME))
+                                    using (terminalEvent)
 
-                                    using (Semaphore registryReadSem = new Semaphore(0, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_READ_SEM))
+                                    using (registryReadSem)
 
-                                    using (Semaphore registryWriteSem = new Semaphore(1, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_WRITE_SEM))
+                                    using (registryWriteSem)
                                     {
                                         while (true)
                                         {

@@ -1,7 +1,6 @@
 namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
 {
     using Evritra.Modern.Contracts.BatteryInformation;
-    using Evritra.Modern.ImController.ImClient;
     using Evritra.Modern.ImController.ImClient.Models;
     using Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEventMonitor;
     using Evritra.Modern.Utilities.Services;
@@ -60,7 +59,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                 if (cancellationToken.IsCancellationRequested == false)
                 {
                     // deserializes a string to an object
-                    var batteryMgmtRequest = Serializer.Deserialize<Evritra.Modern.Contracts.BatteryManagement.BatteryMgmtRequest>(request.Command.Parameter);
+                    var batteryMgmtRequest = Serializer.Deserialize<Evritra.Modern.Contracts.SystemManagement.BatteryManagement.BatteryMgmtRequest>(request.Command.Parameter);
 
                     // check if this is a blocking call
                     if (batteryMgmtRequest.ResponseDuration != null)
@@ -77,7 +76,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                             // Registration comes after the handle exists, and unregistration
                             // happens inside the using block, so the monitor is never left holding
                             // a name whose handle has been disposed.
-                            SelnotraVpcEventMonitor.Instance().RegisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.SystemModeChange, ewhNameGuid.ToString());
+                            SelnotraVpcEventMonitor.Instance().RegisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.BatteryChargingMode, ewhNameGuid.ToString());
 
                             // The token is cancelled once ResponseDuration has passed. For
                             // example, 5 minutes ends the loop through index 2 about 5 minutes
@@ -139,7 +138,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                                 }
                             }
 
-                            SelnotraVpcEventMonitor.Instance().UnregisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.SystemModeChange, ewhNameGuid.ToString());
+                            SelnotraVpcEventMonitor.Instance().UnregisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.BatteryChargingMode, ewhNameGuid.ToString());
                         }
                     }
                     else
@@ -202,7 +201,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                 response = setTask;
 
                 // the event is only raised when the set operation succeeded
-                SelnotraVpcEventMonitor.Instance().NotifySelnotraEvent(SelnotraVpcEventMonitorType.SystemModeChange);
+                SelnotraVpcEventMonitor.Instance().NotifySelnotraEvent(SelnotraVpcEventMonitorType.BatteryChargingMode);
             }
             finally
             {
@@ -286,7 +285,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
             ContractResponse responseToSend = null;
             // The same BatteryMgmtRequest type as the get path. The whole object is passed to the
             // setter, and the reply has no data.
-            var batteryMgmtRequest = Serializer.Deserialize<Evritra.Modern.Contracts.BatteryManagement.BatteryMgmtRequest>(request.Command.Parameter);
+            var batteryMgmtRequest = Serializer.Deserialize<Evritra.Modern.Contracts.SystemManagement.BatteryManagement.BatteryMgmtRequest>(request.Command.Parameter);
             this._batteryManagement.SetBatteryChargeMode(batteryMgmtRequest);
             responseToSend = new ContractResponse() { ContractVersion = Evritra.Modern.Contracts.BatteryManagement.ContractConstants.Get.ContractVersion, Response = new ResponseData() { Data = String.Empty, DataType = String.Empty } };
             return Task.FromResult(new BrokerResponseTask() { IsComplete = true, PercentageComplete = 100, ContractResponse = responseToSend });

@@ -2,6 +2,8 @@
 // request, response and value types.
 using System;
 using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Serialization;
 using Evritra.Modern.Contracts.Battery.Common;
 
 namespace Evritra.Modern.Contracts.SystemManagement.BatteryManagement
@@ -43,6 +45,18 @@ namespace Evritra.Modern.Contracts.SystemManagement.BatteryManagement
     public class BatteryMgmtRequest
     {
         public List<Setting> SettingList { get; set; } = new List<Setting>();
+
+        /// <summary>How long a request on system change stays open; none for a one-shot answer.</summary>
+        [XmlIgnore]
+        public TimeSpan? ResponseDuration { get; set; }
+
+        /// <summary>ResponseDuration in the XML, as an xs:duration (e.g. PT5S).</summary>
+        [XmlElement("ResponseDuration")]
+        public string ResponseDurationXml
+        {
+            get { return ResponseDuration.HasValue ? XmlConvert.ToString(ResponseDuration.Value) : null; }
+            set { ResponseDuration = value == null ? (TimeSpan?)null : XmlConvert.ToTimeSpan(value); }
+        }
     }
 
     public class BatteryStatus
