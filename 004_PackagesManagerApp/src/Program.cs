@@ -7,6 +7,7 @@ namespace PackagesManagerApp
         {
             if (args.Length > 0)
             {
+                Logger.Setup("Plugins.CALTETIXOneTouchPlugin.StoreAppScanner", 1024 * 3);
                 CUtility.ExportPackageInstallPath(args[0]);
             }
             else

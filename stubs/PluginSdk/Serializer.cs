@@ -18,8 +18,11 @@ namespace Evritra.Modern.Utilities.Services
             }
         }
 
+        // A null or empty string (a command sent without its Parameter) gives default(T).
         public static T Deserialize<T>(string xml)
         {
+            if (string.IsNullOrEmpty(xml))
+                return default(T);
             using (var reader = new StringReader(xml))
                 return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
         }

@@ -65,7 +65,7 @@ public static unsafe class DotNetRuntime
         return manager;
     }
 
-    /// <summary>Reads the file's "slot.Name=value" lines (# starts a comment) into the slots.</summary>
+    /// <summary>Reads the file's "slot.Name=value" lines (a line starting with # is a comment) into the slots.</summary>
     public static void InitializePowerManager(CPwrMgrCtrl* manager)
     {
         string path = Environment.GetEnvironmentVariable(FileVariable);

@@ -78,6 +78,15 @@ namespace Tests.BatteryThink
             Assert.Equal("1 False 55 90", string.Join("|", thresholds.Select(t => t.Slot + " " + t.IsEnabled + " " + t.StartValue + " " + t.StopValue)));
         }
 
+        [Fact]
+        public void SetThresholdWithoutParameterGetsTheEmptyAnswer()
+        {
+            string request = new XElement("ContractRequest", new XElement("Name", Mgmt),
+                new XElement("Command", new XElement("Name", "Set-BatteryChargeThreshold"))).ToString();
+            var data = XElement.Parse(new PluginEntry().HandleAppRequest(request, intermediate => true, new ManualResetEvent(false))).Descendants("Data").Single();
+            Assert.Equal("|System.String", data.Value + "|" + data.Parent.Element("DataType").Value);
+        }
+
         [Theory]
         [InlineData("Start-BatteryReset")]
         [InlineData("Stop-BatteryReset")]

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using Xunit;
 
@@ -92,6 +94,30 @@ public class PackagesManagerTests
             Package(name + "_1_x64__p", appId, visualElements + @" Square44x44Logo='Assets\Logo.png'", "Assets/Logo.png");
 
             Assert.Equal(expected == null ? new string[0] : new[] { expected.Replace("|", "|packageLogo_0.png|") + "|" + name + "_p!" + appId }, Scan());
+        }
+    }
+
+    [Theory]
+    [InlineData("10.0", 0)]
+    [InlineData("6.3", 1)] // only the Windows 10 list holds it
+    public void Scan_LeavesOutTheWindowsVersionsFilterList(string windows, int kept)
+    {
+        FieldInfo cached = typeof(PackagesManagerApp.CUtility).GetField("_OSVersion", BindingFlags.NonPublic | BindingFlags.Static);
+        using (new StoreAppMachine())
+        {
+            Environment.SetEnvironmentVariable("EVRITRA_WINDOWS_VERSION", windows);
+            cached.SetValue(null, "");
+            try
+            {
+                Package("Microsoft.SkypeApp_14.0.0.0_x64__kzf8qxf38zg5c", "App", @"DisplayName='Skype' Square44x44Logo='Assets\Logo.png'", "Assets/Logo.png");
+
+                Assert.Equal(kept, Scan().Length);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EVRITRA_WINDOWS_VERSION", null);
+                cached.SetValue(null, "");
+            }
         }
     }
 
