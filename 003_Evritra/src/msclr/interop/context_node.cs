@@ -21,6 +21,7 @@ namespace msclr.interop
         protected virtual unsafe void Dispose(bool disposing)
         {
             Module1.su(_ptr);
+            _ptr = null;
         }
 
         public void Dispose()
@@ -47,10 +48,11 @@ namespace msclr.interop
 
         private void Clean()
         {
-            // A zero handle comes from a null source string and has nothing to free.
+            // A zero handle comes from a null source string, or was freed already, and has nothing to free.
             if (_ip != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
             }
         }
 

@@ -212,6 +212,10 @@ namespace Evritra.Modern.Plugins.Power
             catch (Exception)
             {
             }
+            finally
+            {
+                engineKey?.Close();
+            }
 
 
             {
@@ -275,6 +279,10 @@ namespace Evritra.Modern.Plugins.Power
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    essentialKey?.Close();
                 }
             }
             else
