@@ -204,11 +204,11 @@ namespace PackagesManagerApp
 							DetailApplicationInfo appInfo = new DetailApplicationInfo();
 
 							string applicatinId = GetApplicationID(applicationNode);
-							appInfo.AppUserModelID = GetAppUserModelID(package, applicatinId);
+							appInfo.AppUserModelID = GetAppUserModelID(dependency, applicatinId);
 
 							if (IsUwpVisable(applicationNode))
 							{
-								if (false == IsValidApplicationEx(package, applicatinId))
+								if (false == IsValidApplicationEx(dependency, applicatinId))
 								{
 									appInfo = null;
 									continue;

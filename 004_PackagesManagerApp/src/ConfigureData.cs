@@ -258,10 +258,12 @@ namespace PackagesManagerApp
 
                        	// OpenWrite does not truncate an existing file, so deleting it first keeps
                        	// bytes from a longer earlier file from trailing after the new XML.
-                       	System.IO.FileStream outputStream = System.IO.File.OpenWrite(filePath);
-                       	xmlDoc.Save(outputStream);
-                       	outputStream.Flush();
-                       	outputStream.Close();
+                       	using (System.IO.FileStream outputStream = System.IO.File.OpenWrite(filePath))
+                       	{
+                       	    xmlDoc.Save(outputStream);
+                       	    outputStream.Flush();
+                       	    outputStream.Close();
+                       	}
                        	isExport = true;
                    	}
                    	catch (Exception ex)
@@ -392,7 +394,7 @@ namespace PackagesManagerApp
 		 	_logger = new Evritra.Modern.Utilities.Services.Logging.TextFileLogger(
 				String.IsNullOrEmpty(logDir) ? Evritra.Modern.Utilities.Services.Logging.Logger.LogDirectory.FullName : logDir,
 				logIdentifier,
-				3 * 1024);
+				fileSizeRollOverKb);
 
 		 	this.Enabled = isEnabled;
 		 	_ignoreRegister = ignoreRegister;

@@ -54,7 +54,7 @@ namespace PackagesManagerApp
         private static bool IsLESMetroAppStorageDirExist()
         {
             string dir = CUtility.GetLESMetroAppStorageDir();
-            Logger.Log(Logger.LogSeverity.Information, "LESMetroAppStoreDir = ", dir);
+            Logger.Log(Logger.LogSeverity.Information, "LESMetroAppStoreDir = {0}", dir);
             if (dir.Equals(""))
             {
                 Logger.Log(Logger.LogSeverity.Information, "LESMetroAppStoreDir not exist");

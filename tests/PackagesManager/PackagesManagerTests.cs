@@ -97,6 +97,19 @@ public class PackagesManagerTests
         }
     }
 
+    [Fact]
+    public void Scan_NamesADependencysAppByTheDependencysFamily()
+    {
+        using (new StoreAppMachine())
+        {
+            Package("Contoso.Dep_1_x64__d", "Dep", @"DisplayName='Dep' Square44x44Logo='Assets\Logo.png'", "Assets/Logo.png");
+            string main = Path.Combine(Package("Contoso.Main_1_x64__m", "App", "AppListEntry='none'"), "AppxManifest.xml");
+            File.WriteAllText(main, File.ReadAllText(main).Replace("<Applications>", "<Dependencies><PackageDependency Name='Contoso.Dep' /></Dependencies><Applications>"));
+
+            Assert.Equal(new[] { "Dep|packageLogo_0.png||Contoso.Dep_d!Dep", "Dep|packageLogo_1.png||Contoso.Dep_d!Dep" }, Scan());
+        }
+    }
+
     [Theory]
     [InlineData("10.0", 0)]
     [InlineData("6.3", 1)] // only the Windows 10 list holds it
