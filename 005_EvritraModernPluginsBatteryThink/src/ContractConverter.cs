@@ -282,11 +282,11 @@ namespace Evritra.Modern.Plugins.Battery.Think
         /// <returns>BatteryHealth</returns>
         public static BatteryHealth ToBatteryHealth(Evritra.Modern.Portable.Battery.Battery batt)
         {
-            // Condition.Value is not null-checked here. A null condition throws, and ToCondition
-            // catches that and turns it into Error.
-            if (batt.SmartBatteryStatus.Condition.Value.Contains(Evritra.Modern.Portable.Battery.BatteryCondition.BATTERY_IN_RECONDITIONING)
+            // A null condition has no flags, as in ToBatteryInformation, and the health decides.
+            if (batt.SmartBatteryStatus.Condition.Value != null
+                && (batt.SmartBatteryStatus.Condition.Value.Contains(Evritra.Modern.Portable.Battery.BatteryCondition.BATTERY_IN_RECONDITIONING)
                 || batt.SmartBatteryStatus.Condition.Value.Contains(Evritra.Modern.Portable.Battery.BatteryCondition.BATTERY_SYSINFO_CHG)
-                || batt.SmartBatteryStatus.Condition.Value.Contains(Evritra.Modern.Portable.Battery.BatteryCondition.BATTERY_NON_PMWRELATED))
+                || batt.SmartBatteryStatus.Condition.Value.Contains(Evritra.Modern.Portable.Battery.BatteryCondition.BATTERY_NON_PMWRELATED)))
             {
                 return BatteryHealth.NonOptimal;
             }

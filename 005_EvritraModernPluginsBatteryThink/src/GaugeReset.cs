@@ -299,13 +299,19 @@ namespace Evritra.Modern.Plugins.Battery.Think
 
             // Throws TimeoutException if no server connects within 2000 ms, and IOException on a
             // write failure. This method never returns false.
-            pipe.Connect(waitMilliseconds);
+            try
+            {
+                pipe.Connect(waitMilliseconds);
 
-            byte[] bytes = args.ToBytes();
-            pipe.Write(bytes, 0, bytes.Length);
-            pipe.Flush();
-            // Close is skipped if Connect or Write throws.
-            pipe.Close();
+                byte[] bytes = args.ToBytes();
+                pipe.Write(bytes, 0, bytes.Length);
+                pipe.Flush();
+            }
+            finally
+            {
+                // The pipe is closed also when Connect or Write throws.
+                pipe.Close();
+            }
 
             return true;
         }

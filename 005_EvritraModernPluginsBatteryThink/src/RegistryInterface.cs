@@ -23,8 +23,11 @@ namespace Evritra.Modern.Plugins.Battery.Think
             {
                 // A missing key makes OpenSubKey return null, which throws here and gives null. A
                 // missing value becomes an empty string and then null. The key is opened from the
-                // registry view of the current process and is not disposed.
-                result = Registry.LocalMachine.OpenSubKey(keyname).GetValue(valueName, string.Empty).ToString();
+                // registry view of the current process and disposed after the read.
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyname))
+                {
+                    result = key.GetValue(valueName, string.Empty).ToString();
+                }
             }
             catch (Exception ex)
             { }

@@ -141,6 +141,13 @@ namespace Tests.BatteryThink
             Assert.Equal(condition + " " + health, ContractConverter.ToCondition(battery) + " " + ContractConverter.ToBatteryHealth(battery));
         }
 
+        [Fact]
+        public void StatusOfABatteryWithoutConditionTakesItsHealth()
+        {
+            var battery = new Evritra.Modern.Portable.Battery.Battery { BatteryNumber = 1 };
+            Assert.Contains(ContractConverter.ToBatteryStatus(battery).SettingList, s => s.Key == "BatteryHealth" && s.Value == "Good");
+        }
+
         [Theory]
         [InlineData("2.GaugeReset=1\n2.ThresholdStart=40", true)]
         [InlineData("1.GaugeReset=0", false)]
