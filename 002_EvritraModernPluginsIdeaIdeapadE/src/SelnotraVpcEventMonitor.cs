@@ -235,7 +235,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
 
         /// <summary>
         /// Removes one request from the count and returns the new count. When the count reaches
-        /// zero or below, the shared terminal event stops the loop.
+        /// zero, the shared terminal event stops the loop.
         /// </summary>
         public int StopSelnotraVpcEventMonitorThread()
         {
@@ -262,230 +262,253 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
 
                 mutex.WaitOne();
 
-                // When the mapping has just been created, it is zero-filled, so the first reader
-                // gets a count of 0.
-                using (BinaryReader stream = new BinaryReader(viewStream))
-                    _eventMonitorRequestCount = stream.ReadInt32();
-
-                if (start)
+                try
                 {
-                    _eventMonitorRequestCount++;
+                    // When the mapping has just been created, it is zero-filled, so the first reader
+                    // gets a count of 0.
+                    using (BinaryReader stream = new BinaryReader(viewStream))
+                        _eventMonitorRequestCount = stream.ReadInt32();
 
-                    using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
-
-                    using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
-                        stream.Write(_eventMonitorRequestCount);
-
-                    // Only the process that moves the count from 0 to 1 opens the driver and runs
-                    // the loop. Later starters only raise the count.
-                    if (_eventMonitorRequestCount == 1)
+                    if (start)
                     {
-                        IntPtr handle = CreateFile(
-                                                   g_acpiVpcDriverName,
-                                                   FileAccess.ReadWrite,
-                                                   FileShare.ReadWrite,         // File share: Read/Write
-                                                   IntPtr.Zero,         // Security attributes
-                                                   FileMode.Open,         // How to create
-                                                   FileAttributes.Normal,         // File attributes
-                                                   IntPtr.Zero);         // Handle to template file
+                        _eventMonitorRequestCount++;
 
-                        // CreateFile returns INVALID_HANDLE_VALUE (-1) on failure. In that case no
-                        // loop starts, but the count stays raised.
-                        if (handle.ToInt32() != -1)
+                        using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
+
+                        using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
+                            stream.Write(_eventMonitorRequestCount);
+
+                        // Only the process that moves the count from 0 to 1 opens the driver and runs
+                        // the loop. Later starters only raise the count.
+                        if (_eventMonitorRequestCount == 1)
                         {
-                            object outputObj = null;
-                            ManualResetEvent vpcNotifyEvent = new ManualResetEvent(false);
+                            IntPtr handle = CreateFile(
+                                                       g_acpiVpcDriverName,
+                                                       FileAccess.ReadWrite,
+                                                       FileShare.ReadWrite,         // File share: Read/Write
+                                                       IntPtr.Zero,         // Security attributes
+                                                       FileMode.Open,         // How to create
+                                                       FileAttributes.Normal,         // File attributes
+                                                       IntPtr.Zero);         // Handle to template file
 
-                            // The driver is given the raw handle of this manual-reset event, which
-                            // it signals when a VPC event occurs.
-                            REGISTER_EVENT inputObj = new REGISTER_EVENT() { hEvent = vpcNotifyEvent.SafeWaitHandle.DangerousGetHandle(), DueTime = 0 };
-
-                            if (DoDeviceIoControl(handle, (uint)EIOContrlCode.IOCTL_REGISTER_EVENT3, inputObj, ref outputObj))
+                            // CreateFile returns INVALID_HANDLE_VALUE (-1) on failure. In that case, as
+                            // when the register fails, no loop starts and the count goes back, so a
+                            // later start tries the driver again.
+                            if (handle.ToInt32() != -1)
                             {
-                                // There is one list of event names per
-                                // SelnotraVpcEventMonitorType. The enum value is used as the list
-                                // index.
-                                List<List<string>> selnotraVpcEventMonitorRegistryList = new List<List<string>>((int)SelnotraVpcEventMonitorType.TotalCount);
+                                object outputObj = null;
+                                ManualResetEvent vpcNotifyEvent = new ManualResetEvent(false);
 
-                                for (int i = 0; i < (int)SelnotraVpcEventMonitorType.TotalCount; i++)
-                                    selnotraVpcEventMonitorRegistryList.Add(new List<string>());
+                                // The driver is given the raw handle of this manual-reset event, which
+                                // it signals when a VPC event occurs.
+                                REGISTER_EVENT inputObj = new REGISTER_EVENT() { hEvent = vpcNotifyEvent.SafeWaitHandle.DangerousGetHandle(), DueTime = 0 };
 
-                                // The loop runs on a pool thread and owns the driver handle, the
-                                // notify event and the mapping. It releases all three after the
-                                // terminal event.
-                                // The loop's named objects are opened before this start returns, so a
-                                // register or stop sent at once finds them rather than making its own.
-                                EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME);
-                                Semaphore registryReadSem = new Semaphore(0, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_READ_SEM);
-                                Semaphore registryWriteSem = new Semaphore(1, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_WRITE_SEM);
-                                ThreadPool.QueueUserWorkItem(o =>
+                                if (DoDeviceIoControl(handle, (uint)EIOContrlCode.IOCTL_REGISTER_EVENT3, inputObj, ref outputObj))
                                 {
-                                    using (terminalEvent)
+                                    // There is one list of event names per
+                                    // SelnotraVpcEventMonitorType. The enum value is used as the list
+                                    // index.
+                                    List<List<string>> selnotraVpcEventMonitorRegistryList = new List<List<string>>((int)SelnotraVpcEventMonitorType.TotalCount);
 
-                                    using (registryReadSem)
+                                    for (int i = 0; i < (int)SelnotraVpcEventMonitorType.TotalCount; i++)
+                                        selnotraVpcEventMonitorRegistryList.Add(new List<string>());
 
-                                    using (registryWriteSem)
+                                    // The loop runs on a pool thread and owns the driver handle, the
+                                    // notify event and the mapping. It releases all three after the
+                                    // terminal event.
+                                    // The loop's named objects are opened before this start returns, so a
+                                    // register or stop sent at once finds them rather than making its own.
+                                    EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME);
+                                    Semaphore registryReadSem = new Semaphore(0, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_READ_SEM);
+                                    Semaphore registryWriteSem = new Semaphore(1, 1, ACPI_VPC_DRIVER_MONITOR_REGISTRY_WRITE_SEM);
+                                    ThreadPool.QueueUserWorkItem(o =>
                                     {
-                                        while (true)
+                                        using (terminalEvent)
+
+                                        using (registryReadSem)
+
+                                        using (registryWriteSem)
                                         {
-                                            // This is taken before the wait, so the two-second
-                                            // checks below include the time spent waiting.
-                                            DateTime batteryInformationTime = DateTime.Now;
-                                            // WaitAny returns the lowest signalled index, so the
-                                            // terminal event wins over pending notifications. The
-                                            // int.MaxValue timeout is about 24.8 days, after which
-                                            // the WaitTimeout branch runs.
-                                            int index = WaitHandle.WaitAny(new WaitHandle[] {
-                                                terminalEvent,
-                                                vpcNotifyEvent,
-                                                registryReadSem,
-                                            }, int.MaxValue);
-
-                                            if (index == 0)
+                                            while (true)
                                             {
-                                                Logger.Log(Logger.LogSeverity.Information, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread Received terminal event, will closed.");
-                                                break;
-                                            }
-                                            else if (index == 1)
-                                            {
-                                                CheckVpcEventSourceAndNotify(handle, selnotraVpcEventMonitorRegistryList);
+                                                // This is taken before the wait, so the two-second
+                                                // checks below include the time spent waiting.
+                                                DateTime batteryInformationTime = DateTime.Now;
+                                                // WaitAny returns the lowest signalled index, so the
+                                                // terminal event wins over pending notifications. The
+                                                // int.MaxValue timeout is about 24.8 days, after which
+                                                // the WaitTimeout branch runs.
+                                                int index = WaitHandle.WaitAny(new WaitHandle[] {
+                                                    terminalEvent,
+                                                    vpcNotifyEvent,
+                                                    registryReadSem,
+                                                }, int.MaxValue);
 
-                                                // This is a manual-reset event, so without a Reset
-                                                // WaitAny would return index 1 again straight away.
-                                                // Reset comes after the check, so a signal that
-                                                // arrives during the check can be lost.
-                                                vpcNotifyEvent.Reset();
-
-                                                if (DateTime.Now - batteryInformationTime > TimeSpan.FromSeconds(2))
+                                                if (index == 0)
                                                 {
-                                                    RetrieveBatteryInformationAndNotify();
-                                                    batteryInformationTime = DateTime.Now;
+                                                    Logger.Log(Logger.LogSeverity.Information, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread Received terminal event, will closed.");
+                                                    // A loop that a start opens before this one has closed
+                                                    // the named event must not find it still set.
+                                                    terminalEvent.Reset();
+                                                    break;
                                                 }
-                                            }
-                                            else if (index == 2)
-                                            {
-                                                try
+                                                else if (index == 1)
                                                 {
-                                                    // This view covers the request area from offset 4.
-                                                    // It is the same size as the view the client writes
-                                                    // through.
-                                                    using (MemoryMappedViewStream viewStreamRead = mmf.CreateViewStream(4, 8 + Guid.Empty.ToString().Length * 2))
+                                                    // This is a manual-reset event, so without a Reset
+                                                    // WaitAny would return index 1 again straight away.
+                                                    // Reset comes before the check, so a signal that
+                                                    // arrives during the check is kept for the next wait.
+                                                    vpcNotifyEvent.Reset();
 
-                                                    using (BinaryReader stream = new BinaryReader(viewStreamRead))
+                                                    CheckVpcEventSourceAndNotify(handle, selnotraVpcEventMonitorRegistryList);
+
+                                                    if (DateTime.Now - batteryInformationTime > TimeSpan.FromSeconds(2))
                                                     {
-                                                        OperationType operation = (OperationType)stream.ReadInt32();
+                                                        RetrieveBatteryInformationAndNotify();
+                                                        batteryInformationTime = DateTime.Now;
+                                                    }
+                                                }
+                                                else if (index == 2)
+                                                {
+                                                    try
+                                                    {
+                                                        // This view covers the request area from offset 4.
+                                                        // It is the same size as the view the client writes
+                                                        // through.
+                                                        using (MemoryMappedViewStream viewStreamRead = mmf.CreateViewStream(4, 8 + Guid.Empty.ToString().Length * 2))
 
-                                                        int index2 = stream.ReadInt32();
-
-                                                        // The index comes from another process, so it is
-                                                        // range-checked before being used as a list index.
-                                                        // On a bad index the name is not read.
-                                                        if (index2 < 0 || index2 >= (int)SelnotraVpcEventMonitorType.TotalCount)
-                                                            Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread received invalid SelnotraVpcEventMoniorType index \"{0}\".", index2);
-                                                        else
+                                                        using (BinaryReader stream = new BinaryReader(viewStreamRead))
                                                         {
-                                                            string ewhName = stream.ReadString();
+                                                            OperationType operation = (OperationType)stream.ReadInt32();
 
-                                                            switch (operation)
+                                                            int index2 = stream.ReadInt32();
+
+                                                            // The index comes from another process, so it is
+                                                            // range-checked before being used as a list index.
+                                                            // On a bad index the name is not read.
+                                                            if (index2 < 0 || index2 >= (int)SelnotraVpcEventMonitorType.TotalCount)
+                                                                Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread received invalid SelnotraVpcEventMoniorType index \"{0}\".", index2);
+                                                            else
                                                             {
-                                                                // Duplicate names are rejected, so each name is set
-                                                                // at most once per notify.
-                                                                case OperationType.Register:
-                                                                    if (!selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
-                                                                        selnotraVpcEventMonitorRegistryList[index2].Add(ewhName);
-                                                                    else
-                                                                        Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" already exist.", ewhName);
-                                                                    break;
-                                                                case OperationType.UnRegister:
-                                                                    if (selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
-                                                                        selnotraVpcEventMonitorRegistryList[index2].Remove(ewhName);
-                                                                    else
-                                                                        Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" cannot find.", ewhName);
-                                                                    break;
-                                                                // For Notify the name field is read but not used.
-                                                                // Every registered event of that type is set.
-                                                                case OperationType.Notify:
-                                                                    NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, (SelnotraVpcEventMonitorType)index2);
-                                                                    break;
+                                                                string ewhName = stream.ReadString();
+
+                                                                switch (operation)
+                                                                {
+                                                                    // Duplicate names are rejected, so each name is set
+                                                                    // at most once per notify.
+                                                                    case OperationType.Register:
+                                                                        if (!selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
+                                                                            selnotraVpcEventMonitorRegistryList[index2].Add(ewhName);
+                                                                        else
+                                                                            Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" already exist.", ewhName);
+                                                                        break;
+                                                                    case OperationType.UnRegister:
+                                                                        if (selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
+                                                                            selnotraVpcEventMonitorRegistryList[index2].Remove(ewhName);
+                                                                        else
+                                                                            Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" cannot find.", ewhName);
+                                                                        break;
+                                                                    // For Notify the name field is read but not used.
+                                                                    // Every registered event of that type is set.
+                                                                    case OperationType.Notify:
+                                                                        NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, (SelnotraVpcEventMonitorType)index2);
+                                                                        break;
+                                                                }
                                                             }
                                                         }
                                                     }
-                                                }
-                                                finally
-                                                {
-                                                    // This runs even when reading throws or the index is
-                                                    // bad, so the next writer is not blocked forever.
-                                                    registryWriteSem.Release();
-                                                }
+                                                    finally
+                                                    {
+                                                        // This runs even when reading throws or the index is
+                                                        // bad, so the next writer is not blocked forever.
+                                                        registryWriteSem.Release();
+                                                    }
 
-                                                if (DateTime.Now - batteryInformationTime > TimeSpan.FromSeconds(2))
+                                                    if (DateTime.Now - batteryInformationTime > TimeSpan.FromSeconds(2))
+                                                    {
+                                                        RetrieveBatteryInformationAndNotify();
+                                                        batteryInformationTime = DateTime.Now;
+                                                    }
+                                                }
+                                                else if (index == WaitHandle.WaitTimeout)
                                                 {
                                                     RetrieveBatteryInformationAndNotify();
                                                     batteryInformationTime = DateTime.Now;
                                                 }
+                                                else
+                                                    Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread Received unknown event arrange index \"{0}\".", index);
                                             }
-                                            else if (index == WaitHandle.WaitTimeout)
-                                            {
-                                                RetrieveBatteryInformationAndNotify();
-                                                batteryInformationTime = DateTime.Now;
-                                            }
-                                            else
-                                                Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread Received unknown event arrange index \"{0}\".", index);
                                         }
-                                    }
 
+                                        vpcNotifyEvent.Dispose();
+
+                                        CloseHandle(handle);
+
+                                        handle = IntPtr.Zero;
+
+                                        mmf.Dispose();
+                                    });
+                                }
+                                else
+                                {
                                     vpcNotifyEvent.Dispose();
 
                                     CloseHandle(handle);
 
                                     handle = IntPtr.Zero;
 
+                                    using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
+
+                                    using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
+                                        stream.Write(--_eventMonitorRequestCount);
+
                                     mmf.Dispose();
-                                });
+                                }
                             }
                             else
                             {
-                                vpcNotifyEvent.Dispose();
+                                using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
 
-                                CloseHandle(handle);
-
-                                handle = IntPtr.Zero;
+                                using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
+                                    stream.Write(--_eventMonitorRequestCount);
 
                                 mmf.Dispose();
                             }
                         }
+                        else
+                            mmf.Dispose();
                     }
                     else
-                        mmf.Dispose();
-                }
-                else
-                {
-                    // A stop call with no matching start can drive the count below zero. The check
-                    // below then clamps the local value to 0 and signals termination anyway.
-                    _eventMonitorRequestCount--;
-
-                    using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
-
-                    using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
-                        stream.Write(_eventMonitorRequestCount);
-
-                    if (_eventMonitorRequestCount <= 0)
                     {
-                        _eventMonitorRequestCount = 0;
+                        // A stop call with no matching start leaves the count at zero, and the check
+                        // below signals termination anyway.
+                        _eventMonitorRequestCount = Math.Max(0, _eventMonitorRequestCount - 1);
 
-                        // This opens or creates the named event and sets it. It is manual-reset,
-                        // so it stays signalled for the loop's next wait.
-                        using (EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME))
-                            terminalEvent.Set();
+                        using (MemoryMappedViewStream viewStreamWrite = mmf.CreateViewStream(0, 4, MemoryMappedFileAccess.Write))
+
+                        using (BinaryWriter stream = new BinaryWriter(viewStreamWrite))
+                            stream.Write(_eventMonitorRequestCount);
+
+                        if (_eventMonitorRequestCount <= 0)
+                        {
+                            _eventMonitorRequestCount = 0;
+
+                            // This opens or creates the named event and sets it. It is manual-reset,
+                            // so it stays signalled until the loop's next wait takes it.
+                            using (EventWaitHandle terminalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME))
+                                terminalEvent.Set();
+                        }
+
+                        mmf.Dispose();
                     }
-
-                    mmf.Dispose();
                 }
-
-                // The mutex is released only on the normal path. If an exception is thrown above,
-                // it stays held until this thread exits, and other processes then see it as
-                // abandoned.
-                mutex.ReleaseMutex();
+                finally
+                {
+                    // The mutex is released, and its handle closed, also when an exception is thrown
+                    // above, so other starters and stoppers are not blocked.
+                    mutex.ReleaseMutex();
+                    mutex.Dispose();
+                }
             }
         }
 
@@ -625,7 +648,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                 }
 
                 uint TouchpadStatus = 0;
-                if ((dwTouchpadStatusCode & 0x00000001) == 0x00000001)
+                if (((uint)outputObj & 0x00000001) == 0x00000001)
                 {
                     TouchpadStatus = 1;
                 }
@@ -758,7 +781,7 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                         output = Marshal.PtrToStructure(outputPtr, output.GetType());
                 }
                 else
-                    Logger.Log(Logger.LogSeverity.Error, "DeviceIoControl failed with error code {0}\\n\\t hDevice={1}\\n\\t dwIoControlCode={2}\\n\\t lpInBuffer={3}\\n\\t nInBufferSize={4}\\n\\t lpOutBuffer={5}\\n\\t nOutBufferSize={6}\\n\\t lpBytesReturned={7}\\n\\t lpOverlapped={8}", g_acpiVpcDriverName, Marshal.GetLastWin32Error(), handle, uIoControlCode, inputPtr, (uint)sizeIn, outputPtr, (uint)sizeOut, size, IntPtr.Zero);
+                    Logger.Log(Logger.LogSeverity.Error, "DeviceIoControl on {0} failed with error code {1}\\n\\t hDevice={2}\\n\\t dwIoControlCode={3}\\n\\t lpInBuffer={4}\\n\\t nInBufferSize={5}\\n\\t lpOutBuffer={6}\\n\\t nOutBufferSize={7}\\n\\t lpBytesReturned={8}\\n\\t lpOverlapped={9}", g_acpiVpcDriverName, Marshal.GetLastWin32Error(), handle, uIoControlCode, inputPtr, (uint)sizeIn, outputPtr, (uint)sizeOut, size, IntPtr.Zero);
 
                 if (inputPtr != IntPtr.Zero)
                     Marshal.FreeCoTaskMem(inputPtr);

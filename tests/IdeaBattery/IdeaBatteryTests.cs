@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Reflection;
 using System.Security;
 using System.Threading;
 using Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEventMonitor;
@@ -198,6 +199,43 @@ namespace Tests.IdeaBattery
                 StopAll();
                 Assert.Equal(SelnotraVpcEventRegistryResult.MonitorNotStart, Monitor.RegisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.BatteryChargingMode, "x"));
                 Monitor.StartSelnotraVpcEventMonitorThread();
+            });
+        }
+
+        [Fact]
+        public void StartAfterADriverThatDidNotOpenTriesAgain()
+        {
+            FromZero(() =>
+            {
+                StopAll();
+                FieldInfo driver = typeof(SelnotraVpcEventMonitor).GetField("g_acpiVpcDriverName", BindingFlags.NonPublic | BindingFlags.Static);
+                object name = driver.GetValue(null);
+                driver.SetValue(null, @"\\.\NoSuchDrv");
+                try
+                {
+                    Assert.Equal(0, Monitor.StartSelnotraVpcEventMonitorThread());
+                }
+                finally
+                {
+                    driver.SetValue(null, name);
+                }
+                Assert.Equal(1, Monitor.StartSelnotraVpcEventMonitorThread());
+            });
+        }
+
+        [Fact]
+        public void StartBeforeTheStoppedLoopHasClosedItsTerminalEventServes()
+        {
+            FromZero(() =>
+            {
+                // Held open here, the named event outlives the old loop's handle.
+                using (var terminal = new EventWaitHandle(false, EventResetMode.ManualReset, SelnotraVpcEventMonitor.ACPI_VPC_DRIVER_TERMINAL_EVENT_NAME))
+                {
+                    Assert.Equal(0, Monitor.StopSelnotraVpcEventMonitorThread());
+                    SpinWait.SpinUntil(() => !terminal.WaitOne(0), 2000);
+                    Assert.Equal(1, Monitor.StartSelnotraVpcEventMonitorThread());
+                    Assert.True(Serves());
+                }
             });
         }
 
