@@ -83,62 +83,70 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                             // after this line.
                             CancellationTokenSource cts = new CancellationTokenSource((TimeSpan)batteryMgmtRequest.ResponseDuration);
 
-                            // The order matters. WaitAny returns the lowest signalled index, so
-                            // host cancellation wins over a pending change, and a change wins over
-                            // the timeout.
-                            System.Threading.WaitHandle[] whArray = new System.Threading.WaitHandle[]
+                            try
                             {
-                                cancellationToken.WaitHandle,
-                                ewh,
-                                cts.Token.WaitHandle
-                            };
-
-                            while (true)
-                            {
-                                int idx = System.Threading.WaitHandle.WaitAny(whArray);
-
-                                if (idx == 0)
+                                // The order matters. WaitAny returns the lowest signalled index, so
+                                // host cancellation wins over a pending change, and a change wins over
+                                // the timeout.
+                                System.Threading.WaitHandle[] whArray = new System.Threading.WaitHandle[]
                                 {
-                                    // When the host cancels, no final data is returned. The
-                                    // finally block decides what replaces the null.
-                                    response = null;
-                                    break;
-                                }
-                                else if (idx == 1)
+                                    cancellationToken.WaitHandle,
+                                    ewh,
+                                    cts.Token.WaitHandle
+                                };
+
+                                while (true)
                                 {
-                                    BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
+                                    int idx = System.Threading.WaitHandle.WaitAny(whArray);
 
-                                    response = getTask;
-                                    // Intermediate replies are marked incomplete so the host keeps
-                                    // the request open.
-                                    response.IsComplete = false;
-                                    response.PercentageComplete = 0;
-
-                                    bool success = intermediateResponseFunction.Invoke(Serializer.Serialize(response));
-
-                                    // A false return from the send callback ends the loop with no
-                                    // final response, the same as a cancellation.
-                                    if (success == false)
+                                    if (idx == 0)
                                     {
+                                        // When the host cancels, no final data is returned. The
+                                        // finally block decides what replaces the null.
                                         response = null;
                                         break;
                                     }
-                                }
-                                else if (idx == 2)
-                                {
-                                    // When the duration ends, the current mode is read once more
-                                    // and sent as the completed reply.
-                                    BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
+                                    else if (idx == 1)
+                                    {
+                                        BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
 
-                                    response = getTask;
-                                    response.IsComplete = true;
-                                    response.PercentageComplete = 100;
+                                        response = getTask;
+                                        // Intermediate replies are marked incomplete so the host keeps
+                                        // the request open.
+                                        response.IsComplete = false;
+                                        response.PercentageComplete = 0;
 
-                                    break;
+                                        bool success = intermediateResponseFunction.Invoke(Serializer.Serialize(response));
+
+                                        // A false return from the send callback ends the loop with no
+                                        // final response, the same as a cancellation.
+                                        if (success == false)
+                                        {
+                                            response = null;
+                                            break;
+                                        }
+                                    }
+                                    else if (idx == 2)
+                                    {
+                                        // When the duration ends, the current mode is read once more
+                                        // and sent as the completed reply.
+                                        BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
+
+                                        response = getTask;
+                                        response.IsComplete = true;
+                                        response.PercentageComplete = 100;
+
+                                        break;
+                                    }
                                 }
                             }
-
-                            SelnotraVpcEventMonitor.Instance().UnregisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.BatteryChargingMode, ewhNameGuid.ToString());
+                            finally
+                            {
+                                // Also when reading the mode or the intermediate send throws, the
+                                // timer is freed and the name unregistered before its handle goes.
+                                cts.Dispose();
+                                SelnotraVpcEventMonitor.Instance().UnregisterSelnotraVpcEvent(SelnotraVpcEventMonitorType.BatteryChargingMode, ewhNameGuid.ToString());
+                            }
                         }
                     }
                     else

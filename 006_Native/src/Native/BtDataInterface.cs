@@ -68,8 +68,16 @@ namespace Native
         }
 
         /// <summary>
-        /// Native release runs only on the explicit Dispose path; there is no finalizer here that
-        /// releases the controller.
+        /// The facade that holds this never disposes it, so the controller is released here once
+        /// the facade is let go.
+        /// </summary>
+        ~BtDataInterface()
+        {
+            ReleasePowerManager();
+        }
+
+        /// <summary>
+        /// Native release runs at once on the explicit Dispose path, and otherwise in the finalizer.
         /// </summary>
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {

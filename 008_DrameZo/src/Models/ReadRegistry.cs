@@ -86,7 +86,10 @@ namespace DrameZo.Models
 
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(SupportFunctionsRegKeyName);
             if (regKey != null)
+            {
                 isSupport = true;
+                regKey.Close();
+            }
 
             return isSupport;
         }
