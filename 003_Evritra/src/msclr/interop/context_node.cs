@@ -48,7 +48,8 @@ namespace msclr.interop
 
         private void Clean()
         {
-            // A zero handle comes from a null source string, or was freed already, and has nothing to free.
+            // A zero handle comes from a null source string, or was freed by an earlier dispose,
+            // and has nothing to free.
             if (_ip != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_ip);
