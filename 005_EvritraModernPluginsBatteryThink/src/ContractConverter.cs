@@ -447,8 +447,7 @@ namespace Evritra.Modern.Plugins.Battery.Think
                     return Condition.Discharging;
                 }
 
-                BatteryHealth b = ToBatteryHealth(batt);
-                switch (b)
+                switch (ToBatteryHealth(batt))
                 {
                     case BatteryHealth.Good:
                         {

@@ -253,13 +253,13 @@ namespace Evritra.Modern.Plugins.Battery.Think
                 result.IsValidLog = true;
             }
 
-            string h = RegistryInterface.GetString(PWRMGR_LSP_DATA_KEY + "\\", PWRMGR_REG_REC_TIMESTAMP_HIGH);
-            string l = RegistryInterface.GetString(PWRMGR_LSP_DATA_KEY + "\\", PWRMGR_REG_REC_TIMESTAMP_LOW);
+            string high = RegistryInterface.GetString(PWRMGR_LSP_DATA_KEY + "\\", PWRMGR_REG_REC_TIMESTAMP_HIGH);
+            string low = RegistryInterface.GetString(PWRMGR_LSP_DATA_KEY + "\\", PWRMGR_REG_REC_TIMESTAMP_LOW);
             int vLow = 0, vHigh = 0;
             // Both timestamp halves must parse, or the log is marked invalid even if the error
             // value was read. Negative ints are reinterpreted as UInt32 so that the full 32-bit
             // range survives.
-            if (int.TryParse(h, out vHigh) && int.TryParse(l, out vLow))
+            if (int.TryParse(high, out vHigh) && int.TryParse(low, out vLow))
             {
                 if (result.IsValidLog)
                 {
@@ -329,15 +329,15 @@ namespace Evritra.Modern.Plugins.Battery.Think
             ReconditionState result = new ReconditionState();
 
             result.BatterySlotNumber = battno;
-            string val = GetKeyValue(PWRMGR_REG_RECOND_BATTERY);
-            int ival = 0;
+            string battery = GetKeyValue(PWRMGR_REG_RECOND_BATTERY);
+            int number = 0;
             // A missing Battery value still goes on to read the stage, with IsRunning false. A
             // reset running on a different battery returns early with the default stage.
-            if (false == int.TryParse(val, out ival))
+            if (false == int.TryParse(battery, out number))
             {
                 result.IsRunning = false;
             }
-            else if (ival == battno)
+            else if (number == battno)
             {
                 result.IsRunning = true;
             }
@@ -346,22 +346,22 @@ namespace Evritra.Modern.Plugins.Battery.Think
                 return result;
             }
 
-            string val2 = GetKeyValue(PWRMGR_REG_RECOND_STAGE);
-            ival = 0;
-            if (int.TryParse(val2, out ival))
+            string stage = GetKeyValue(PWRMGR_REG_RECOND_STAGE);
+            number = 0;
+            if (int.TryParse(stage, out number))
             {
-                result.Stage = ToReconditionStage(ival);
+                result.Stage = ToReconditionStage(number);
             }
 
-            string val3 = GetKeyValue(PWRMGR_REG_RECOND_STAGE_NUM);
-            ival = 0;
-            if (false == int.TryParse(val3, out ival))
+            string stageNumber = GetKeyValue(PWRMGR_REG_RECOND_STAGE_NUM);
+            number = 0;
+            if (false == int.TryParse(stageNumber, out number))
             {
                 result.StageNumber = 0;
             }
             else
             {
-                result.StageNumber = ival;
+                result.StageNumber = number;
             }
 
             return result;
