@@ -381,13 +381,13 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                                                         {
                                                             OperationType operation = (OperationType)stream.ReadInt32();
 
-                                                            int index2 = stream.ReadInt32();
+                                                            int eventTypeIndex = stream.ReadInt32();
 
                                                             // The index comes from another process, so it is
                                                             // range-checked before being used as a list index.
                                                             // On a bad index the name is not read.
-                                                            if (index2 < 0 || index2 >= (int)SelnotraVpcEventMonitorType.TotalCount)
-                                                                Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread received invalid SelnotraVpcEventMoniorType index \"{0}\".", index2);
+                                                            if (eventTypeIndex < 0 || eventTypeIndex >= (int)SelnotraVpcEventMonitorType.TotalCount)
+                                                                Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread received invalid SelnotraVpcEventMoniorType index \"{0}\".", eventTypeIndex);
                                                             else
                                                             {
                                                                 string ewhName = stream.ReadString();
@@ -397,21 +397,21 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                                                                     // Duplicate names are rejected, so each name is set
                                                                     // at most once per notify.
                                                                     case OperationType.Register:
-                                                                        if (!selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
-                                                                            selnotraVpcEventMonitorRegistryList[index2].Add(ewhName);
+                                                                        if (!selnotraVpcEventMonitorRegistryList[eventTypeIndex].Contains(ewhName))
+                                                                            selnotraVpcEventMonitorRegistryList[eventTypeIndex].Add(ewhName);
                                                                         else
                                                                             Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" already exist.", ewhName);
                                                                         break;
                                                                     case OperationType.UnRegister:
-                                                                        if (selnotraVpcEventMonitorRegistryList[index2].Contains(ewhName))
-                                                                            selnotraVpcEventMonitorRegistryList[index2].Remove(ewhName);
+                                                                        if (selnotraVpcEventMonitorRegistryList[eventTypeIndex].Contains(ewhName))
+                                                                            selnotraVpcEventMonitorRegistryList[eventTypeIndex].Remove(ewhName);
                                                                         else
                                                                             Logger.Log(Logger.LogSeverity.Warning, "SelnotraVpcEventMonitor.SelnotraVpcEventMonitorThread event \"{0}\" cannot find.", ewhName);
                                                                         break;
                                                                     // For Notify the name field is read but not used.
                                                                     // Every registered event of that type is set.
                                                                     case OperationType.Notify:
-                                                                        NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, (SelnotraVpcEventMonitorType)index2);
+                                                                        NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, (SelnotraVpcEventMonitorType)eventTypeIndex);
                                                                         break;
                                                                 }
                                                             }
@@ -581,26 +581,26 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                 {
                     uint alsStatus = (uint)outputObj;
 
-                    uint BacklightStatus = 0;
+                    uint BacklightStatus = BACKLIGHT_OFF;
                     // In the ALS status, bit 0x20 gives the backlight state and bit 0x400 gives
                     // the FnLock state. Both are only logged.
                     if ((alsStatus & ENERGY_EVENT_SPDIF) == ENERGY_EVENT_SPDIF)
                     {
-                        BacklightStatus = 1;
+                        BacklightStatus = BACKLIGHT_ON;
                     }
                     else
                     {
-                        BacklightStatus = 0;
+                        BacklightStatus = BACKLIGHT_OFF;
                     }
 
-                    uint FnLockStatus = 0;
+                    uint FnLockStatus = FNLOCK_OFF;
                     if ((alsStatus & 0x400) == 0x400)
                     {
-                        FnLockStatus = 1;
+                        FnLockStatus = FNLOCK_ON;
                     }
                     else
                     {
-                        FnLockStatus = 0;
+                        FnLockStatus = FNLOCK_OFF;
                     }
 
                     Logger.Log(Logger.LogSeverity.Information, "SelnotraVpcEventMonitor.CheckVpcEventSourceAndNotify IOCTL_ENERGYDRV_ALSCONTROL backlight is {0}, fnlock is {1}", BacklightStatus, FnLockStatus);
@@ -647,14 +647,14 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                     return;
                 }
 
-                uint TouchpadStatus = 0;
+                uint TouchpadStatus = TOUCHPAD_OFF;
                 if (((uint)outputObj & 0x00000001) == 0x00000001)
                 {
-                    TouchpadStatus = 1;
+                    TouchpadStatus = TOUCHPAD_ON;
                 }
                 else
                 {
-                    TouchpadStatus = 0;
+                    TouchpadStatus = TOUCHPAD_OFF;
                 }
                 Logger.Log(Logger.LogSeverity.Information, "SelnotraVpcEventMonitor.CheckVpcEventSourceAndNotify IOCTL_ENERGYDRV_INFO touchpad status is {0}", TouchpadStatus);
             }
