@@ -95,8 +95,7 @@ namespace Evritra.Modern.Plugins.Power
         {
             try
             {
-                int value = (Convert.ToBoolean(setting.Value)) ? 1 : 0;
-                *pValue = value;
+                *pValue = Convert.ToBoolean(setting.Value) ? 1 : 0;
             }
             catch (Exception)
             {
@@ -127,7 +126,7 @@ namespace Evritra.Modern.Plugins.Power
         private unsafe bool IsApsInformationCapable()
         {
             var pCoolQuietMode = Module1.theCoolQuietMode();
-            return ((IsFlagSet(pCoolQuietMode, OFFSET_IS_SUPPORTED) && IsFlagSet(pCoolQuietMode, OFFSET_IS_SUPPORTED_ON_ACPI)) ? true : false);
+            return IsFlagSet(pCoolQuietMode, OFFSET_IS_SUPPORTED) && IsFlagSet(pCoolQuietMode, OFFSET_IS_SUPPORTED_ON_ACPI);
         }
 
         /// <summary>
@@ -147,7 +146,7 @@ namespace Evritra.Modern.Plugins.Power
                 var pCoolQuietMode = Module1.theCoolQuietMode();
                 // The flag is read only after Module1.rq has been called on the same object.
                 Module1.rq(pCoolQuietMode);
-                return (IsFlagSet(pCoolQuietMode, OFFSET_IS_AFFECTED_BY_FAN_SETTING) ? true : false);
+                return IsFlagSet(pCoolQuietMode, OFFSET_IS_AFFECTED_BY_FAN_SETTING);
             }
             /* AWCC */
             return false;
@@ -165,7 +164,7 @@ namespace Evritra.Modern.Plugins.Power
                 /* AWCC */
                 var pCoolQuietMode = Module1.theCoolQuietMode();
                 Module1.rq(pCoolQuietMode);
-                return (IsFlagSet(pCoolQuietMode, OFFSET_IS_THERMAL_MONITORING) ? true : false);
+                return IsFlagSet(pCoolQuietMode, OFFSET_IS_THERMAL_MONITORING);
             }
             /* AWCC */
             return true;
@@ -178,14 +177,14 @@ namespace Evritra.Modern.Plugins.Power
                 return true;
             }
             var pDynamicCpuControl = Module1.theDynamicCpuControl();
-            return ((IsFlagSet(pDynamicCpuControl, OFFSET_IS_SUPPORTED)) ? true : false);
+            return IsFlagSet(pDynamicCpuControl, OFFSET_IS_SUPPORTED);
         }
 
         private unsafe bool IsBatteryStretchCapable()
         {
             var pExtremeBatteryLife = Module1.theExtremeBatteryLife();
             // Any nonzero result from Module1.sk counts as capable.
-            return (((Module1.sk(pExtremeBatteryLife) != 0)) ? true : false);
+            return Module1.sk(pExtremeBatteryLife) != 0;
         }
 
         /// <summary>
@@ -254,7 +253,7 @@ namespace Evritra.Modern.Plugins.Power
         /// </summary>
         private unsafe void GetIntelligentCooling(PowerSettingsResponse response)
         {
-            var pIsSupportedByAWCCTablet = false;
+            var isAutoModeEnabled = false;
             var isEnabled = false;
 
             // In Essential mode, enabled always stays false. Auto mode is true only when
@@ -272,7 +271,7 @@ namespace Evritra.Modern.Plugins.Power
                         currentSetting = essentialKey.GetValue(VALUE_SETTING, String.Empty).ToString();
                         if (string.Compare(currentSetting, "1", StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            pIsSupportedByAWCCTablet = true;
+                            isAutoModeEnabled = true;
                             isEnabled = false;
                         }
                     }
@@ -292,7 +291,7 @@ namespace Evritra.Modern.Plugins.Power
                 if (IsFlagSet(pCoolQuietModeForTablet, OFFSET_IS_SUPPORTED))
                 {
                     // The tablet object is fetched a second time for Module1.sc.
-                    pIsSupportedByAWCCTablet = ((0 != Module1.sc(Module1.theCoolQuietModeForTablet())) ? true : false);
+                    isAutoModeEnabled = 0 != Module1.sc(Module1.theCoolQuietModeForTablet());
                     isEnabled = false;
                 }
                 else
@@ -301,31 +300,31 @@ namespace Evritra.Modern.Plugins.Power
                     var pCoolQuietMode = Module1.theCoolQuietMode();
                     // Both flags are read after Module1.rq has been called on pCoolQuietMode.
                     Module1.rq(pCoolQuietMode);
-                    pIsSupportedByAWCCTablet = (IsFlagSet(pCoolQuietMode, OFFSET_IS_AUTO_MODE_ENABLED) ? true : false);
-                    isEnabled = (IsFlagSet(pCoolQuietMode, OFFSET_IS_COOLING_ENABLED) ? true : false);
+                    isAutoModeEnabled = IsFlagSet(pCoolQuietMode, OFFSET_IS_AUTO_MODE_ENABLED);
+                    isEnabled = IsFlagSet(pCoolQuietMode, OFFSET_IS_COOLING_ENABLED);
                 }
             }
 
-            Entities.Setting autoModeSetting = new Entities.Setting();
-            autoModeSetting.Key = "IsIntelligentCoolingEnabled";
-            autoModeSetting.Value = isEnabled.ToString().ToLower();
-            response.SettingList.Add(autoModeSetting);
+            Entities.Setting enabledSetting = new Entities.Setting();
+            enabledSetting.Key = "IsIntelligentCoolingEnabled";
+            enabledSetting.Value = isEnabled.ToString().ToLower();
+            response.SettingList.Add(enabledSetting);
 
-            Entities.Setting coolModeSetting = new Entities.Setting();
-            coolModeSetting.Key = "IsIntelligentCoolingAutoModeEnabled";
-            coolModeSetting.Value = pIsSupportedByAWCCTablet.ToString();
-            response.SettingList.Add(coolModeSetting);
+            Entities.Setting autoModeSetting = new Entities.Setting();
+            autoModeSetting.Key = "IsIntelligentCoolingAutoModeEnabled";
+            autoModeSetting.Value = isAutoModeEnabled.ToString();
+            response.SettingList.Add(autoModeSetting);
         }
 
         private unsafe void GetDynamicCpuControl(PowerSettingsResponse response)
         {
             // Any nonzero result from Module1.ss is reported as "true".
-            bool CpuRunningState = (0 != Module1.ss(Module1.theDynamicCpuControl())) ? true : false;
+            bool isCpuRunning = 0 != Module1.ss(Module1.theDynamicCpuControl());
 
-            Entities.Setting DynamicCpuControl = new Entities.Setting();
-            DynamicCpuControl.Key = "DynamicCpuControl";
-            DynamicCpuControl.Value = CpuRunningState.ToString().ToLower();
-            response.SettingList.Add(DynamicCpuControl);
+            Entities.Setting dynamicCpuControlSetting = new Entities.Setting();
+            dynamicCpuControlSetting.Key = "DynamicCpuControl";
+            dynamicCpuControlSetting.Value = isCpuRunning.ToString().ToLower();
+            response.SettingList.Add(dynamicCpuControlSetting);
         }
 
         /// <summary>
