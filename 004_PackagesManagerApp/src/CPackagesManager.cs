@@ -897,11 +897,11 @@ namespace PackagesManagerApp
 		{
 			try
 			{
-				string str1 = package.Id.Name.Substring(0, ("App.".Length));
-				string str2 = package.Id.FullName.Substring(0, ("App.".Length));
+				string namePrefix = package.Id.Name.Substring(0, ("App.".Length));
+				string fullNamePrefix = package.Id.FullName.Substring(0, ("App.".Length));
 
 				// 尋找最前面有"App."的Package
-				if ((str1.Equals("App.")) && (str2.Equals("App.")))
+				if ((namePrefix.Equals("App.")) && (fullNamePrefix.Equals("App.")))
 				{
 					return false;
 				}
@@ -1132,7 +1132,7 @@ namespace PackagesManagerApp
 				{
 					// "transparent" is mapped to a fixed blue instead of a fully transparent
 					// value.
-					argbColor = "#0078D7";
+					argbColor = CDefinition.BACKGROUND_COLOR_FOR_TRANSPARENT;
 				}
 				else
 				{
@@ -1141,8 +1141,8 @@ namespace PackagesManagerApp
 					{
 						if (prop.Name.Equals(bgcolor, StringComparison.OrdinalIgnoreCase))
 						{
-							Color colorObj11 = (Color)prop.GetValue(null, null);
-							argbColor = colorObj11.ToString();
+							Color color = (Color)prop.GetValue(null, null);
+							argbColor = color.ToString();
 
 							break;
 						}

@@ -13,7 +13,7 @@ namespace PackagesManagerApp
 {
     public class CUtility
     {
-        private static string _LESMetroAppLogoOutputDir = "";
+        private static string _LESMetroAppStorageDir = "";
         private static string _OSVersion = "";
 
         public CUtility()
@@ -61,7 +61,7 @@ namespace PackagesManagerApp
             string familyName = "";
             try
             {
-                familyName = RegHelper.GetHKLMRegValue("Software\\CALTETIX\\NECPC Settings", "LESAppUserModelId");
+                familyName = RegHelper.GetHKLMRegValue(CDefinition.REG_SUBKEY_NECPC, CDefinition.REG_ENTRY_SETTING_LES_APPUSERMODELID);
                 //Eliminate !App to get package familyName
                 if (!familyName.Equals(""))
                 {
@@ -81,7 +81,7 @@ namespace PackagesManagerApp
         /// </summary>
         public static string GetLESMetroAppStorageDir()
         {
-            if (_LESMetroAppLogoOutputDir.Equals(""))
+            if (_LESMetroAppStorageDir.Equals(""))
             {
                 try
                 {
@@ -100,7 +100,7 @@ namespace PackagesManagerApp
                             if (finalDir != null)
                             {
                                 // Yields "<LocalAppData>\Packages\<folder>\LocalState".
-                                _LESMetroAppLogoOutputDir = metroAppBasicDir + "\\" + finalDir.Name + "\\LocalState";
+                                _LESMetroAppStorageDir = metroAppBasicDir + "\\" + finalDir.Name + "\\LocalState";
                             }
                         }
 
@@ -112,7 +112,7 @@ namespace PackagesManagerApp
                 }
             }
 
-            return _LESMetroAppLogoOutputDir;
+            return _LESMetroAppStorageDir;
         }
 
         public static string GetReservedPackageInfoFullFilePath()
@@ -257,7 +257,7 @@ namespace PackagesManagerApp
         /// </summary>
         public static string GetMetroAppLogoOutputSubdir()
         {
-            return @"NECPCSettingsData\OneTouch\Images\StoreApp\";
+            return CDefinition.METRO_APP_LOGO_OUTPUT_SUBDIR;
         }
 
         public static string GetDebogLogFilePath()
@@ -265,7 +265,7 @@ namespace PackagesManagerApp
             string path = "";
             try
             {
-                path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\NEC\CALTETIX PCSettings\OneTouch\PackagesManagerApp.log"; ;
+                path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\NEC\CALTETIX PCSettings\OneTouch\PackagesManagerApp.log";
             }
             catch (Exception ex)
             {
@@ -288,18 +288,18 @@ namespace PackagesManagerApp
                 string user = WindowsIdentity.GetCurrent().User.ToString();
                 PackageManager pkgMgr = new PackageManager();
 
-                IEnumerable<Package> pkgList = pkgMgr.FindPackagesForUser(user, packageFamilyName); ;
+                IEnumerable<Package> pkgList = pkgMgr.FindPackagesForUser(user, packageFamilyName);
                 foreach (var pkg in pkgList)
                 {
                     if (pkg != null)
                     {
                         // Substring throws when a name is shorter than four characters, which ends
                         // the whole loop through the shared catch.
-                        string str1 = pkg.Id.Name.Substring(0, "App.".Length);
-                        string str2 = pkg.Id.FullName.Substring(0, "App.".Length);
+                        string namePrefix = pkg.Id.Name.Substring(0, "App.".Length);
+                        string fullNamePrefix = pkg.Id.FullName.Substring(0, "App.".Length);
                         // A path is printed unless both the Name and the FullName start with
                         // "App.".
-                        if (!str1.Equals("App.") || !str2.Equals("App."))
+                        if (!namePrefix.Equals("App.") || !fullNamePrefix.Equals("App."))
                         {
                             if (pkg.InstalledLocation != null && pkg.InstalledLocation.Path != null)
                             {
