@@ -20,21 +20,21 @@ namespace ImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             // Constrained regions and PrepareDelegate prepare the handler ahead of time so it can
             // still run during unload under low-resource conditions.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // Exit in finally runs only if Enter actually took the lock, as recorded in flag.
-                Monitor.Enter(@lock, ref flag);
+                // Exit in finally runs only if Enter actually took the lock, as recorded in lockTaken.
+                Monitor.Enter(@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 Push(handler);
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -61,12 +61,12 @@ namespace ImplementationDetails
         [SecurityCritical, PrePrepareMethod()]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 IEnumerator enumerator=GetEnumerator();
                 try
                 {
@@ -79,17 +79,16 @@ namespace ImplementationDetails
                 }
                 finally
                 {
-                    IDisposable obj2=enumerator as IDisposable;
-                    if (obj2 != null)
+                    IDisposable disposable=enumerator as IDisposable;
+                    if (disposable != null)
                     {
-                        IDisposable obj=obj2;
-                        obj.Dispose();
+                        disposable.Dispose();
                     }
                 }
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }

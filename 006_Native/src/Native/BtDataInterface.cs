@@ -13,35 +13,35 @@ namespace Native
         {
             // Allocates 728 bytes of native memory for the controller; the size passed to delete
             // must match this allocation.
-            IntPtr intPtr = new IntPtr((void*)DotNetRuntime.@new(728u));
-            CPwrMgrCtrl* pointer;
-            bool flag = false;
+            IntPtr memory = new IntPtr(DotNetRuntime.@new(728u));
+            CPwrMgrCtrl* powerManager;
+            bool constructed = false;
             try
             {
                 // A null allocation leaves the pointer null, and that null is still stored and
                 // passed to InitializePowerManager below.
-                if (intPtr.ToPointer() != null)
+                if (memory.ToPointer() != null)
                 {
-                    pointer = DotNetRuntime.ConstructPowerManager((CPwrMgrCtrl*)intPtr.ToPointer());
-                    flag = true;
+                    powerManager = DotNetRuntime.ConstructPowerManager((CPwrMgrCtrl*)memory.ToPointer());
+                    constructed = true;
                 }
                 else
                 {
-                    pointer = null;
-                    flag = true;
+                    powerManager = null;
+                    constructed = true;
                 }
             }
             finally
             {
-                // The flag is only false when construction threw, so the raw block is freed here
+                // constructed is only false when construction threw, so the raw block is freed here
                 // instead of leaking; after a successful construction the controller owns it.
-                if (!flag)
+                if (!constructed)
                 {
-                    DotNetRuntime.@delete(intPtr.ToPointer(), 728u);
+                    DotNetRuntime.@delete(memory.ToPointer(), 728u);
                 }
             }
-            this.mPowerManager = pointer;
-            DotNetRuntime.InitializePowerManager(pointer);
+            this.mPowerManager = powerManager;
+            DotNetRuntime.InitializePowerManager(powerManager);
         }
 
         /// <summary>

@@ -102,12 +102,7 @@ namespace Native
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool ToBoolean(int value)
         {
-            int num = 0;
-            if (value != 0)
-            {
-                num = 1;
-            }
-            return num != 0;
+            return value != 0;
         }
 
         /// <summary>

@@ -15,13 +15,13 @@ namespace std
         {
             // Copying goes through the runtime helper so the native reference semantics are kept
             // rather than copying raw bytes.
-            DotNetRuntime.__ExceptionPtrCopy((void*)_Target, (void*)_Source);
+            DotNetRuntime.__ExceptionPtrCopy(_Target, _Source);
         }
 
         [SpecialName]
         public static unsafe void destructor(exception_ptr* _Target)
         {
-            DotNetRuntime.__ExceptionPtrDestroy((void*)_Target);
+            DotNetRuntime.__ExceptionPtrDestroy(_Target);
         }
     }
 }
