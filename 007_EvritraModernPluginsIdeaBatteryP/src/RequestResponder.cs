@@ -108,9 +108,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                                     }
                                     else if (idx == 1)
                                     {
-                                        BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
-
-                                        response = getTask;
+                                        response = await this.GetAndReplyWithBatteryChargeModeAsync(request);
                                         // Intermediate replies are marked incomplete so the host keeps
                                         // the request open.
                                         response.IsComplete = false;
@@ -130,9 +128,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                                     {
                                         // When the duration ends, the current mode is read once more
                                         // and sent as the completed reply.
-                                        BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
-
-                                        response = getTask;
+                                        response = await this.GetAndReplyWithBatteryChargeModeAsync(request);
                                         response.IsComplete = true;
                                         response.PercentageComplete = 100;
 
@@ -151,9 +147,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
                     }
                     else
                     {
-                        BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
-
-                        response = getTask;
+                        response = await this.GetAndReplyWithBatteryChargeModeAsync(request);
                         response.IsComplete = true;
                         response.PercentageComplete = 100;
                     }
@@ -161,9 +155,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
             }
             catch
             {
-                BrokerResponseTask getTask = await this.GetAndReplyWithBatteryChargeModeAsync(request);
-
-                response = getTask;
+                response = await this.GetAndReplyWithBatteryChargeModeAsync(request);
             }
             finally
             {
@@ -204,9 +196,7 @@ namespace Evritra.Modern.Plugins.IdeaBatteryPlugin
             {
                 // If the set throws, the exception passes through the finally block to the host,
                 // and the notify below is skipped.
-                BrokerResponseTask setTask = await this.SetBatteryChargeModeAndReplyWithNothingAsync(request);
-
-                response = setTask;
+                response = await this.SetBatteryChargeModeAndReplyWithNothingAsync(request);
 
                 // the event is only raised when the set operation succeeded
                 SelnotraVpcEventMonitor.Instance().NotifySelnotraEvent(SelnotraVpcEventMonitorType.BatteryChargingMode);
