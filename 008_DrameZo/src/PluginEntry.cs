@@ -35,8 +35,7 @@ namespace DrameZo
         {
             Logger.Log(Logger.LogSeverity.Info, "HandleAppRequest called with request: {0}", contractRequestXml);
 
-            string response = null;
-            response = _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
+            string response = _pluginEntryWrapper.HandleAppRequest(contractRequestXml, responseFunction, cancelEvent);
             Logger.Log(Logger.LogSeverity.Info, "HandleAppRequest called with response: {0}", response);
             return response;
         }

@@ -21,8 +21,8 @@ namespace DrameZo
             Func<string, bool> intermediateResponseFunction,
             CancellationToken cancellationToken)
         {
-            var no1StandardResponse = new Models.ReadRegistry();
-            var strResponse = Serializer.Serialize(no1StandardResponse.GetYamahaIsEnabled());
+            var readRegistry = new Models.ReadRegistry();
+            var strResponse = Serializer.Serialize(readRegistry.GetYamahaIsEnabled());
 
             // Always reported complete at 100 percent in a single response; no intermediate
             // responses are sent.

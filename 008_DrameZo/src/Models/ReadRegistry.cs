@@ -189,31 +189,31 @@ namespace DrameZo.Models
         {
             try
             {
-                var localMachineKey = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                RegistryKey audioRenderRegKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, localMachineKey).OpenSubKey(AudioRenderRegKeyName);
+                var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+                RegistryKey audioRenderRegKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey(AudioRenderRegKeyName);
                 if (audioRenderRegKey == null)
                     return false;
 
                 // Each subkey is one render endpoint; the first with a matching effect property
                 // name wins.
-                foreach (var ds in audioRenderRegKey.GetSubKeyNames())
+                foreach (var endpointName in audioRenderRegKey.GetSubKeyNames())
                 {
-                    string fxPropertiesPath = string.Format("{0}\\{1}", ds, FxPropertiesRegKeyName);
-                    RegistryKey fxPropertiesRegValue = audioRenderRegKey.OpenSubKey(fxPropertiesPath);
-                    if (fxPropertiesRegValue != null)
+                    string fxPropertiesPath = string.Format("{0}\\{1}", endpointName, FxPropertiesRegKeyName);
+                    RegistryKey fxPropertiesRegKey = audioRenderRegKey.OpenSubKey(fxPropertiesPath);
+                    if (fxPropertiesRegKey != null)
                     {
-                        foreach (string vl in fxPropertiesRegValue.GetValueNames())
+                        foreach (string valueName in fxPropertiesRegKey.GetValueNames())
                         {
                             // Names are uppercased before the match because the GUID constants are
                             // uppercase.
-                            if (vl.ToUpper().Contains(YamahaGenerationRegValueName) || vl.ToUpper().Contains(YamahaMeetingModeRegValueName))
+                            if (valueName.ToUpper().Contains(YamahaGenerationRegValueName) || valueName.ToUpper().Contains(YamahaMeetingModeRegValueName))
                             {
-                                fxPropertiesRegValue.Close();
+                                fxPropertiesRegKey.Close();
                                 audioRenderRegKey.Close();
                                 return true;
                             }
                         }
-                        fxPropertiesRegValue.Close();
+                        fxPropertiesRegKey.Close();
                     }
                 }
                 audioRenderRegKey.Close();
