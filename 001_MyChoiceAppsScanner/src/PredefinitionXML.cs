@@ -28,19 +28,19 @@ namespace MyChoiceAppsScanner
         {
             Logger.Log(Logger.LogSeverity.Information, "PredefinitionXML.UpdateFile() begin");
 
-            String fncFileIns = PredefinitionXMLPath;
-            String fcnFileUsr = EnvironmentPath.NECPCSettingsOneTouchDir + @"\Predefinition.xml";
+            String instFilePath = PredefinitionXMLPath;
+            String userFilePath = EnvironmentPath.NECPCSettingsOneTouchDir + @"\Predefinition.xml";
             try
             {
-                FileInfo inst = new FileInfo(fncFileIns);
-                FileInfo user = new FileInfo(fcnFileUsr);
+                FileInfo inst = new FileInfo(instFilePath);
+                FileInfo user = new FileInfo(userFilePath);
 
                 // The copy happens when the user file is missing or the bundled file was written
                 // later. A newer user file is kept as it is.
                 if (!user.Exists || inst.LastWriteTime > user.LastWriteTime)
                 {
                     // Overwrite is true, so an existing older user copy is replaced.
-                    File.Copy(fncFileIns, fcnFileUsr, true);
+                    File.Copy(instFilePath, userFilePath, true);
                 }
             }
             catch (Exception e)
