@@ -567,11 +567,10 @@ namespace Evritra.Modern.Plugins.Idea.Ideapad.EvritraVirtualPowerControllerEvent
                 NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, SelnotraVpcEventMonitorType.KeyboardBacklightStatus);
                 NotifyEventsAndDeleteUnused(selnotraVpcEventMonitorRegistryList, SelnotraVpcEventMonitorType.KeyboardFnLockStatus);
 
-                int i = 0;
                 // The input is a single byte of value 2, so the input buffer is 1 byte. The boxed
                 // uint output is 4 bytes.
                 inputObj = ALSControl_Set;
-                outputObj = (uint)i;
+                outputObj = 0u;
 
                 if (!DoDeviceIoControl(handle, (uint)EIOContrlCode.IOCTL_ENERGYDRV_ALSCONTROL, inputObj, ref outputObj))
                 {
