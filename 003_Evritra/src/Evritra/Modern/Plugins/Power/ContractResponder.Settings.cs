@@ -33,12 +33,12 @@ namespace Evritra.Modern.Plugins.Power
         private unsafe void GetDualFanStatus(PowerSettingsResponse response) { GetFlagSetting(response, "DualFanStatus", Module1.theDualFanStatus()); }
         private unsafe void GetSmartHibernation(PowerSettingsResponse response) { GetFlagSetting(response, "SmartHibernation", Module1.theSmartHibernation()); }
 
-        private unsafe void Set30DayStandby(PowerSettingsRequest request) { SetFlagSetting(request, "30DayStandby", Module1.the30DayStandby(), OFFSET_IS_COOLING_ENABLED); }
-        private unsafe void SetEasyResume(PowerSettingsRequest request) { SetFlagSetting(request, "EasyResume", Module1.theEasyResume(), OFFSET_IS_COOLING_ENABLED); }
-        private unsafe void SetAirplanePowerMode(PowerSettingsRequest request) { SetFlagSetting(request, "AirplanePowerMode", Module1.theAirplanePowerMode(), OFFSET_IS_COOLING_ENABLED); }
-        private unsafe void SetAlwaysOnUsb(PowerSettingsRequest request) { SetFlagSetting(request, "AlwaysOnUSB", Module1.theAlwaysOnUSB(), OFFSET_IS_COOLING_ENABLED); }
-        private unsafe void SetDynamicCpuControl(PowerSettingsRequest request) { SetFlagSetting(request, "DynamicCpuControl", Module1.theDynamicCpuControl(), OFFSET_IS_COOLING_ENABLED); }
-        private unsafe void SetSmartHibernation(PowerSettingsRequest request) { SetFlagSetting(request, "SmartHibernation", Module1.theSmartHibernation(), OFFSET_IS_COOLING_ENABLED); }
+        private unsafe void Set30DayStandby(PowerSettingsRequest request) { SetFlagSetting(request, "30DayStandby", Module1.the30DayStandby(), OFFSET_IS_ENABLED); }
+        private unsafe void SetEasyResume(PowerSettingsRequest request) { SetFlagSetting(request, "EasyResume", Module1.theEasyResume(), OFFSET_IS_ENABLED); }
+        private unsafe void SetAirplanePowerMode(PowerSettingsRequest request) { SetFlagSetting(request, "AirplanePowerMode", Module1.theAirplanePowerMode(), OFFSET_IS_ENABLED); }
+        private unsafe void SetAlwaysOnUsb(PowerSettingsRequest request) { SetFlagSetting(request, "AlwaysOnUSB", Module1.theAlwaysOnUSB(), OFFSET_IS_ENABLED); }
+        private unsafe void SetDynamicCpuControl(PowerSettingsRequest request) { SetFlagSetting(request, "DynamicCpuControl", Module1.theDynamicCpuControl(), OFFSET_IS_ENABLED); }
+        private unsafe void SetSmartHibernation(PowerSettingsRequest request) { SetFlagSetting(request, "SmartHibernation", Module1.theSmartHibernation(), OFFSET_IS_ENABLED); }
 
         private unsafe void SetCoolMode(PowerSettingsRequest request)
         {
@@ -83,7 +83,7 @@ namespace Evritra.Modern.Plugins.Power
             else
             {
                 /* AWCC */
-                SetFlagSetting(request, "IsIntelligentCoolingEnabled", Module1.theCoolQuietMode(), OFFSET_IS_COOLING_ENABLED);
+                SetFlagSetting(request, "IsIntelligentCoolingEnabled", Module1.theCoolQuietMode(), OFFSET_IS_ENABLED);
                 SetFlagSetting(request, "IsIntelligentCoolingAutoModeEnabled", Module1.theCoolQuietMode(), OFFSET_IS_AUTO_MODE_ENABLED);
             }
         }
@@ -93,7 +93,7 @@ namespace Evritra.Modern.Plugins.Power
         /// </summary>
         private unsafe void GetFlagSetting(PowerSettingsResponse response, string key, void* pObject)
         {
-            response.SettingList.Add(new Entities.Setting(key, IsFlagSet(pObject, OFFSET_IS_COOLING_ENABLED).ToString().ToLower()));
+            response.SettingList.Add(new Entities.Setting(key, IsFlagSet(pObject, OFFSET_IS_ENABLED).ToString().ToLower()));
         }
 
         private unsafe void GetValueSetting(PowerSettingsResponse response, string key, void* pObject)

@@ -32,7 +32,7 @@ namespace Evritra.Modern.Plugins.Power
         private const int OFFSET_IS_SUPPORTED_ON_ACPI = 8;
         private const int OFFSET_IS_AFFECTED_BY_FAN_SETTING = 16;
         private const int OFFSET_IS_THERMAL_MONITORING = 20;
-        private const int OFFSET_IS_COOLING_ENABLED = 24;
+        private const int OFFSET_IS_ENABLED = 24;
         private const int OFFSET_IS_AUTO_MODE_ENABLED = 28;
 
         public ContractResponder()
@@ -301,7 +301,7 @@ namespace Evritra.Modern.Plugins.Power
                     // Both flags are read after Module1.rq has been called on pCoolQuietMode.
                     Module1.rq(pCoolQuietMode);
                     isAutoModeEnabled = IsFlagSet(pCoolQuietMode, OFFSET_IS_AUTO_MODE_ENABLED);
-                    isEnabled = IsFlagSet(pCoolQuietMode, OFFSET_IS_COOLING_ENABLED);
+                    isEnabled = IsFlagSet(pCoolQuietMode, OFFSET_IS_ENABLED);
                 }
             }
 
