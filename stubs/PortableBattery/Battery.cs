@@ -1,6 +1,6 @@
 // Stand-in for the product maker's portable battery library (Evritra.Modern.Portable.Battery): a
 // battery slot's readings as the battery layer hands them to the plug-ins. Where the battery layer
-// (006) and the plug-ins name one enum member differently, the enum holds both names for one value.
+// (Native) and the plug-ins name one enum member differently, the enum holds both names for one value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

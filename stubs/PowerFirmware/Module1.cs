@@ -1,4 +1,4 @@
-// Stand-in for Module1, the native half of the Power plug-in (003) over the machine's power firmware.
+// Stand-in for Module1, the native half of the Power plug-in over the machine's power firmware.
 // Each feature is one object in native memory holding 4-byte ints at the byte offsets ContractResponder
 // names (4, 8, 16, 20, 24, 28, and 32 for a value). They start from the key=value file that the
 // environment variable EVRITRA_POWER_FIRMWARE names, read again when that name changes: lines

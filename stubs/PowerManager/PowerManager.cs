@@ -1,5 +1,5 @@
 // Stand-in for the power manager's native layer over the battery firmware (a device): the CPwrMgrCtrl
-// controller and the runtime functions the battery layer (006) calls on it. The controller's block
+// controller and the runtime functions the battery layer (Native) calls on it. The controller's block
 // holds each slot's raw readings, taken from the key=value file that EVRITRA_BATTERY_FILE names
 // (README); without one no battery is installed. A threshold write changes the block, so the next
 // read returns it.

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests.BatteryThink
 {
-    /// <summary>The Think plug-in (005) on the battery layer (006), fed by the power manager stand-in's file.</summary>
+    /// <summary>The Think plug-in on the battery layer (Native), fed by the power manager stand-in's file.</summary>
     public class BatteryThinkTests : IDisposable
     {
         private const string Mgmt = "SystemManagement.BatteryMgmt";

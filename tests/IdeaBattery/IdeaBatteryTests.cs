@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests.IdeaBattery
 {
     /// <summary>
-    /// The Idea battery plug-in (007) through PluginEntry.HandleAppRequest, and the rules of the VPC
-    /// event monitor (002) it rests on. The energy driver stand-in reads its machine file once per
+    /// The Idea battery plug-in through PluginEntry.HandleAppRequest, and the rules of the VPC
+    /// event monitor it rests on. The energy driver stand-in reads its machine file once per
     /// process, so every test here sets it up first.
     /// </summary>
     public class IdeaBatteryTests : IDisposable
