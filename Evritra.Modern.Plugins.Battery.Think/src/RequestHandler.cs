@@ -430,7 +430,7 @@ namespace Evritra.Modern.Plugins.Battery.Think
         public Task<BrokerResponseTask> SetBatteryChargeThreshold(ContractRequest request, Func<string, bool> intermediateResponseFunction, CancellationToken cancellationToken)
         {
             var param = Serializer.Deserialize<BatteryMgmtRequest>(request.Command.Parameter);
-            Func<Task<BrokerResponseTask>> RespondTxr = () =>
+            Func<Task<BrokerResponseTask>> RespondWithNothing = () =>
             {
                 return CreateBrokerResponse(new ContractResponse()
                 {
@@ -445,11 +445,11 @@ namespace Evritra.Modern.Plugins.Battery.Think
             // A missing request body or setting list still gets the normal empty reply.
             if (param == null)
             {
-                return RespondTxr();
+                return RespondWithNothing();
             }
             else if (param.SettingList == null)
             {
-                return RespondTxr();
+                return RespondWithNothing();
             }
           
             Func<BatteryChargeThreshold, ChargeThreshold> cTconvert = input =>
@@ -485,7 +485,7 @@ namespace Evritra.Modern.Plugins.Battery.Think
                     } 
                 }
             }
-           return RespondTxr();
+           return RespondWithNothing();
         }
     }
 }
