@@ -141,8 +141,7 @@ namespace Evritra.Modern.Plugins.Battery.Think
                         // entries.
                         if (battery.IsInstalled)
                         {
-                            BatteryInformation bTmp = ContractConverter.ToBatteryInformation(battery);
-                            response.BatteryList.Add(bTmp);
+                            response.BatteryList.Add(ContractConverter.ToBatteryInformation(battery));
                         }
                     }
                 }
@@ -249,8 +248,7 @@ namespace Evritra.Modern.Plugins.Battery.Think
                             // later block must not use bat without reading it first.
                             if (bat.IsInstalled)
                             {
-                                BatteryStatus tmp = ContractConverter.ToBatteryStatus(bat);
-                                response.BatteryStatusList.Add(tmp);
+                                response.BatteryStatusList.Add(ContractConverter.ToBatteryStatus(bat));
                             }
                         }
 
@@ -262,10 +260,9 @@ namespace Evritra.Modern.Plugins.Battery.Think
                             }
                             if (bat.IsInstalled)
                             {
-                                BatteryResetStatus tmp =
+                                response.BatteryResetStatus.Add(
                                     ContractConverter.ToBatteryResetStatus(
-                                        GaugeResetTool.GetBatteryGaugeResetResult(i, mBatteryInterface), bat);
-                                response.BatteryResetStatus.Add(tmp);
+                                        GaugeResetTool.GetBatteryGaugeResetResult(i, mBatteryInterface), bat));
                             }
                         }
 
@@ -273,18 +270,18 @@ namespace Evritra.Modern.Plugins.Battery.Think
                         {
                             // Thresholds are read separately from bat, so empty slots are queried
                             // too. A null or not-capable result is skipped.
-                            ChargeThreshold cTmp = this.mBatteryInterface.QueryChargeThreshold(i);
-                            if (cTmp != null)
+                            ChargeThreshold threshold = this.mBatteryInterface.QueryChargeThreshold(i);
+                            if (threshold != null)
                             {
-                                if (cTmp.IsCapable)
+                                if (threshold.IsCapable)
                                 {
-                                    BatteryChargeThreshold cT = new BatteryChargeThreshold();
-                                    cT.IsEnabled = cTmp.IsEnabled;
-                                    cT.Slot = i;
-                                    cT.StartValue = cTmp.StartValue;
-                                    cT.StopValue = cTmp.StopValue;
+                                    BatteryChargeThreshold batteryThreshold = new BatteryChargeThreshold();
+                                    batteryThreshold.IsEnabled = threshold.IsEnabled;
+                                    batteryThreshold.Slot = i;
+                                    batteryThreshold.StartValue = threshold.StartValue;
+                                    batteryThreshold.StopValue = threshold.StopValue;
 
-                                    response.ChargeThresholdList.Add(cT);
+                                    response.ChargeThresholdList.Add(batteryThreshold);
                                 }
                             }                            
                         }
@@ -452,17 +449,17 @@ namespace Evritra.Modern.Plugins.Battery.Think
                 return RespondWithNothing();
             }
           
-            Func<BatteryChargeThreshold, ChargeThreshold> cTconvert = input =>
+            Func<BatteryChargeThreshold, ChargeThreshold> ToChargeThreshold = input =>
             {
-                ChargeThreshold tmp = new ChargeThreshold();                
-                tmp.IsEnabled = input.IsEnabled;
-                tmp.SlotNumber = input.Slot;
-                tmp.StartValue = input.StartValue;
-                tmp.StopValue = input.StopValue;
+                ChargeThreshold threshold = new ChargeThreshold();                
+                threshold.IsEnabled = input.IsEnabled;
+                threshold.SlotNumber = input.Slot;
+                threshold.StartValue = input.StartValue;
+                threshold.StopValue = input.StopValue;
                 // It is marked capable because the request asks to set it. The hardware check is
                 // left to SetChargeThreshold.
-                tmp.IsCapable = true;
-                return tmp;
+                threshold.IsCapable = true;
+                return threshold;
             };
 
             foreach (var setting in param.SettingList)
@@ -473,11 +470,10 @@ namespace Evritra.Modern.Plugins.Battery.Think
                 {
                     try
                     {
-                        var cT = BatteryChargeThreshold.FromString(setting.Value);
-                        if (cT != null)
+                        var batteryThreshold = BatteryChargeThreshold.FromString(setting.Value);
+                        if (batteryThreshold != null)
                         {
-                            var chargeThreshold = cTconvert(cT);
-                            mBatteryInterface.SetChargeThreshold(chargeThreshold);
+                            mBatteryInterface.SetChargeThreshold(ToChargeThreshold(batteryThreshold));
                         }
                     }
                     catch (Exception ex)
